@@ -92,7 +92,13 @@ namespace Mural
             _themeOverride = Program.Arg(e.Args, "--theme");
             ApplyTheme();
 
-            IDesktop desktop = new RealDesktop();
+            // --sim runs on a made-up desktop, and the real wallpaper is not touched; --speed runs
+            // the clock faster.
+            var sim = Program.Arg(e.Args, "--sim");
+            Simulated = sim != null;
+            IDesktop desktop = Simulated ? SimDesktop.Parse(sim) : new RealDesktop();
+            if (double.TryParse(Program.Arg(e.Args, "--speed"), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var speed)) Clock = new RealClock(speed);
             // The engine checks the live licence each time through this delegate instead of
             // keeping a copy of its value.
             Engine = new Engine(Data, desktop, new RealSurroundings(), Clock) { Allowed = () => Licensing.Full };
@@ -154,6 +160,30 @@ namespace Mural
             if (!atSignIn) ShowWindow();
             else if (!Licensing.Full) SayStopped();
             LicenceBackground();
+            // Queued twice so the pages are drawn after the first snapshot has reached the window.
+            if (Program.Arg(e.Args, "--shot") is { } folder)
+                Do(_ => Do(_ => Dispatcher.BeginInvoke(new Action(() => Shoot(folder)), DispatcherPriority.ContextIdle)));
+        }
+
+        /// <summary>Draws each page the user may open into FOLDER/key.png, then quits.</summary>
+        private void Shoot(string folder)
+        {
+            Rendering = true;
+            System.IO.Directory.CreateDirectory(folder);
+            foreach (var key in _window.PageKeys.ToList())
+            {
+                _window.Go(key);
+                _window.UpdateLayout();
+                var shell = (FrameworkElement)_window.Content;
+                var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)shell.ActualWidth,
+                    (int)shell.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                bitmap.Render(shell);
+                var png = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+                using var file = System.IO.File.Create(System.IO.Path.Combine(folder, key + ".png"));
+                png.Save(file);
+            }
+            Quit();
         }
 
         private void Work()

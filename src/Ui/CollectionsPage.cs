@@ -164,7 +164,7 @@ public sealed class CollectionsPage : PageBase
         // Copied out so the button handlers below capture the id, not the collection object.
         long cid = c.Id;
         return Kit.Card(Kit.Stack(18,
-            Kit.Line_(10, Kit.T("Name", 13, color: Kit.Dim), name),
+            Kit.Line_(10, Kit.T("Name", 13, colour: Kit.Dim), name),
             Kit.Stack(8, Kit.Caption("Pictures from"), sourcesArea, Pad(manual, 10), Ux.Note("To hand-pick a picture you can also open it on the Pictures page and choose \"Add to collection\".")),
             Kit.Stack(0, Kit.Caption("Filters"), filters),
             counts,

@@ -127,7 +127,7 @@ public sealed class LicencePage : PageBase
         _message.Text = status.State switch
         {
             LicenceState.Trial => "Everything is unlocked during the trial. When it ends, Mural stops changing the wallpaper and opens only this page until a licence key is entered.",
-            LicenceState.Expired => "The trial has ended, so Mural has stopped: the wallpaper no longer changes, and the schedules and shortcuts are off. " +
+            LicenceState.TrialEnded => "The trial has ended, so Mural has stopped: the wallpaper no longer changes, and the schedules and shortcuts are off. " +
                                     "The picture on your desktop stays as it is. Enter a licence key, or buy one, to start it again. " +
                                     "Your collections, favourites and history are kept.",
             LicenceState.Licensed => status.Message,

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -85,12 +86,12 @@ public static class Opt
     /// Saves a change the pages made to the settings and tells the engine, which
     /// re-evaluates the schedules and redraws the desktop as asked.
     /// </summary>
-    public static void Save(Action<Settings> edit, bool schedule = false, bool look = false)
+    public static void Save(Action<Settings> edit, bool apply = true, bool relook = false, bool relight = false)
     {
         // The settings file is written before the engine is told, so the engine reads the new
-        // values.
+        // values. apply: false saves a setting the engine reads when it next needs it.
         App.Data.Change(edit);
-        App.Do(en => en.SettingsChanged(schedule: schedule, look: look));
+        if (apply) App.Do(en => en.SettingsChanged(pics: relook, look: relight));
     }
 
     /// <summary>A file size, with KB and MB suffixes.</summary>

@@ -122,7 +122,7 @@ public sealed class SchedulePage : PageBase
                     // A known place saves its name with its coordinates and applies at once.
                     // Anything else is kept as typed without applying, so coordinates already
                     // saved stay in use until a known place is entered.
-                    if (place != null) Opt.Save(c => { c.City = place.Value.Name; c.Latitude = place.Value.Lat; c.Longitude = place.Value.Lon; });
+                    if (place != null) Opt.Save(c => { c.City = place.Value.Label; c.Latitude = place.Value.Latitude; c.Longitude = place.Value.Longitude; });
                     else Opt.Save(c => c.City = text.Trim(), apply: false);
                 });
                 string info;

@@ -556,7 +556,7 @@ public sealed class Engine
                 At = row == null && before != null ? before.At : new DateTimeOffset(now).ToUnixTimeSeconds(),
             });
             if (row != null) Db.AddHistory(now, d, pic, row);
-            if (row != "previous") _back.Remove(d.Key);
+            if (row is not (null or "previous")) _back.Remove(d.Key);
             // Windows caches by path, so each picture had a new name: the older ones can go.
             foreach (var old in Directory.EnumerateFiles(Paths.WallDir, Tag(d.Key) + "-*.jpg").Where(f => f != file)) Delete(old);
             Shown?.Invoke(d, pic, file);

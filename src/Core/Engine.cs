@@ -381,6 +381,7 @@ public sealed class Engine
     /// </summary>
     IEnumerable<(List<Pic> Pool, IReadOnlyList<Display> Group, bool Span)> Groups(IReadOnlyList<Display> targets, Collection c)
     {
+        if (Displays.Count == 0) yield break;
         var members = Library.Members(c);
         if (Cfg.Multi == "span" && Wide(members, c) is { Count: > 0 } wide) yield return (wide, Displays, true);
         else if (Cfg.Multi == "same")

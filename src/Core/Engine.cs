@@ -39,10 +39,10 @@ public sealed class Engine
     public Func<bool> Allowed { get; set; } = () => true;
 
     /// <summary>A short message on screen after something the user did.</summary>
-    public Action<string> Say { get; set; } = _ => { };
+    public Action<string>? Say { get; set; }
 
     /// <summary>Shows a file in Explorer.</summary>
-    public Action<string> Reveal { get; set; } = _ => { };
+    public Action<string>? Reveal { get; set; }
 
     /// <summary>Anything the window shows has changed.</summary>
     public event Action? Changed;
@@ -275,7 +275,7 @@ public sealed class Engine
     {
         if (!Running || OnScreen(key) is not { } pic) return;
         Db.SetFavourite(pic.Id, !pic.Favourite);
-        Say(pic.Favourite ? pic.Name + " is no longer a favourite" : pic.Name + " is a favourite");
+        Say?.Invoke(pic.Favourite ? pic.Name + " is no longer a favourite" : pic.Name + " is a favourite");
         Changed?.Invoke();
     }
 
@@ -283,7 +283,7 @@ public sealed class Engine
     {
         if (!Running || OnScreen(key) is not { } pic) return;
         Db.SetBanned(pic.Id, true);
-        Say(pic.Name + " will not be shown again");
+        Say?.Invoke(pic.Name + " will not be shown again");
         Banned(pic.Id);
     }
 
@@ -296,13 +296,13 @@ public sealed class Engine
 
     public void ShowFile(string key)
     {
-        if (Running && OnScreen(key) is { } pic) Reveal(pic.Path);
+        if (Running && OnScreen(key) is { } pic) Reveal?.Invoke(pic.Path);
     }
 
     public void SetPaused(bool paused)
     {
         Db.Change(s => s.Paused = paused);
-        Say(paused ? "Paused" : "Resumed");
+        Say?.Invoke(paused ? "Paused" : "Resumed");
         Changed?.Invoke();
     }
 

@@ -103,7 +103,7 @@ public sealed class Engine
             // Holding puts off what is timed; it happens once the hold has passed.
             if (Holding() == null)
             {
-                if (long.TryParse(Db.GetState("showing"), out var showing) && showing != ActiveCollection(now))
+                if (long.TryParse(Db.GetState("showing"), out var showing) && showing != Db.Collection(ActiveCollection(now)).Id)
                     Change(Displays, "collection");
                 else if (Timed(now).Due is { Count: > 0 } due)
                     Change(due, Cfg.Trigger == "daily" ? "daily" : "timer");
@@ -303,7 +303,7 @@ public sealed class Engine
     {
         Db.Change(s => s.Paused = paused);
         Say?.Invoke(paused ? "Paused" : "Resumed");
-        Changed?.Invoke();
+        Pump();
     }
 
     /// <summary>Puts back the wallpaper from before Mural and pauses; null when there is none.</summary>
@@ -336,7 +336,7 @@ public sealed class Engine
     /// <summary>The command line's words; every reply but status starts "ok" or "error:".</summary>
     public string Command(string[] args)
     {
-        var word = args.FirstOrDefault()?.ToLowerInvariant();
+        var word = args.FirstOrDefault();
         var rest = string.Join(" ", args.Skip(1)).Trim();
         switch (word)
         {
@@ -375,9 +375,12 @@ public sealed class Engine
 
     Pic? OnScreen(string key) => ShownOn(key) is { PicId: > 0 } s ? Db.Picture(s.PicId) : null;
 
+    /// <summary>The displays with a picture from Mural all show the same one; else each is on its own, as in each.</summary>
+    bool OnePicture() => Displays.Select(d => ShownOn(d.Key)?.PicId).OfType<long>().Distinct().Count() <= 1;
+
     /// <summary>
     /// What one change puts up: one picture across all in span (when any is wide enough), one for
-    /// all in same, else one for each display, each with the pictures it may show.
+    /// all in same, else one for each display asked for, each with the pictures it may show.
     /// </summary>
     IEnumerable<(List<Pic> Pool, IReadOnlyList<Display> Group, bool Span)> Groups(IReadOnlyList<Display> targets, Collection c)
     {
@@ -386,7 +389,7 @@ public sealed class Engine
         if (Cfg.Multi == "span" && Wide(members, c) is { Count: > 0 } wide) yield return (wide, Displays, true);
         else if (Cfg.Multi == "same")
             yield return (members.Where(p => Displays.All(d => Library.Eligible(p, c, d.W, d.H))).ToList(), Displays, false);
-        else foreach (var d in Cfg.Multi == "each" ? targets : Displays)
+        else foreach (var d in targets)
             yield return (members.Where(p => Library.Eligible(p, c, d.W, d.H)).ToList(), [d], false);
     }
 
@@ -481,7 +484,7 @@ public sealed class Engine
         var empty = Displays.Where(d => ShownOn(d.Key) == null).ToList();
         if (empty.Count == 0) return;
         var other = Displays.Select(d => ShownOn(d.Key)).FirstOrDefault(s => s != null);
-        if (Cfg.Multi != "each" && other != null && Db.Picture(other.PicId) is { } pic)
+        if (Cfg.Multi != "each" && other != null && OnePicture() && Db.Picture(other.PicId) is { } pic)
             Put(pic, Cfg.Multi == "span" ? Displays : empty, Cfg.Multi == "span", null);
         else Change(empty, Db.History(1).Count == 0 ? "first" : "new display");
     }
@@ -492,7 +495,7 @@ public sealed class Engine
         var stale = Displays.Select(d => (d, pic: OnScreen(d.Key)))
             .Where(x => x.pic != null && (force || ShownOn(x.d.Key)!.Signature != Signature(x.d, x.pic))).ToList();
         if (stale.Count == 0) return;
-        if (Cfg.Multi == "each") foreach (var (d, pic) in stale) Put(pic!, [d], false, null);
+        if (Cfg.Multi == "each" || !OnePicture()) foreach (var (d, pic) in stale) Put(pic!, [d], false, null);
         else Put(stale[0].pic!, Displays, Cfg.Multi == "span", null);
     }
 

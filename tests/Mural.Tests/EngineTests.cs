@@ -102,6 +102,7 @@ public class EngineTests : Data
         var engine = Start();
         Assert.Equal(engine.Status(), engine.Command(["status"]));
         Assert.StartsWith("error:", engine.Command(["shuffle"]));
+        Assert.StartsWith("error:", engine.Command(["Status"]));   // matched exactly, as App's licence gate does
         Assert.StartsWith("error:", engine.Command(["next", "3"]));
         Assert.StartsWith("error:", engine.Command(["collection", "Holidays"]));
         Assert.Equal("ok: paused", engine.Command(["pause"]));

@@ -156,11 +156,7 @@ public static class Kit
     {
         var panel = new StackPanel();
         for (var i = 0; i < kids.Length; i++)
-        {
-            if (i > 0 && kids[i] is FrameworkElement e)
-                e.Margin = new Thickness(e.Margin.Left, e.Margin.Top + gap, e.Margin.Right, e.Margin.Bottom);
-            panel.Children.Add(kids[i]);
-        }
+            Add(panel, kids[i], new Thickness(0, i > 0 ? gap : 0, 0, 0));
         return panel;
     }
 
@@ -173,14 +169,29 @@ public static class Kit
         var panel = new StackPanel { Orientation = Orientation.Horizontal };
         for (var i = 0; i < kids.Length; i++)
         {
-            if (kids[i] is FrameworkElement e)
-            {
-                if (i > 0) e.Margin = new Thickness(e.Margin.Left + gap, e.Margin.Top, e.Margin.Right, e.Margin.Bottom);
-                if (e.VerticalAlignment == VerticalAlignment.Stretch) e.VerticalAlignment = VerticalAlignment.Center;
-            }
-            panel.Children.Add(kids[i]);
+            if (kids[i] is FrameworkElement { VerticalAlignment: VerticalAlignment.Stretch } e) e.VerticalAlignment = VerticalAlignment.Center;
+            Add(panel, kids[i], new Thickness(i > 0 ? gap : 0, 0, 0, 0));
         }
         return panel;
+    }
+
+    /// <summary>The gap that Stack or Line_ last added to a kid's margin.</summary>
+    static readonly DependencyProperty GapProperty = DependencyProperty.RegisterAttached("Gap", typeof(Thickness), typeof(Kit));
+
+    /// <summary>
+    /// Adds a kid with its gap. A kid that an earlier build still holds (a page keeps some across
+    /// rebuilds) moves here, and the gap that build gave it is taken off first, so it never grows.
+    /// </summary>
+    static void Add(StackPanel panel, UIElement kid, Thickness gap)
+    {
+        if (kid is FrameworkElement e)
+        {
+            if (e.Parent is Panel old) old.Children.Remove(e);
+            var was = (Thickness)e.GetValue(GapProperty);
+            e.Margin = new Thickness(e.Margin.Left - was.Left + gap.Left, e.Margin.Top - was.Top + gap.Top, e.Margin.Right, e.Margin.Bottom);
+            e.SetValue(GapProperty, gap);
+        }
+        panel.Children.Add(kid);
     }
 
     // --- controls --------------------------------------------------------------------

@@ -102,15 +102,15 @@ public sealed class LicencePage : PageBase
         // background checks.
         Licensing.Changed += Render;
         Render();
+        // A note is cleared when the page is left (or the window hidden), so a stale success or
+        // error message does not greet the user on return; a refresh while it is open keeps it.
+        IsVisibleChanged += (_, _) => { if (!IsVisible) Say(""); };
     }
 
     private readonly Border _restoreCard;
 
     public override void Shown()
     {
-        // A note from an earlier visit is cleared so a stale success or error message does not
-        // greet the user on return.
-        _note.Text = "";
         Render();
         ShowPendingUpdate();
     }

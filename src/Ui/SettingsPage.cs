@@ -101,7 +101,8 @@ public sealed class SettingsPage : PageBase
         }
 
         // --- restore ----------------------------------------------------------------
-        _restoreNote.Text = App.HasOriginal
+        // A restore's result (green or red) stays; the default text is written only over the default.
+        if (_restoreNote.Foreground == Kit.Dim) _restoreNote.Text = App.HasOriginal
             ? "Mural remembers how your desktop was before it first changed it: the wallpaper on each monitor, the fit and the background colour."
             : "Mural has not changed your wallpaper yet, so there is nothing to put back.";
         var restore = Kit.Stack(10,

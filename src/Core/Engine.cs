@@ -243,14 +243,16 @@ public sealed class Engine
     public void Previous(string? display = null)
     {
         if (!Running) return;
-        // In same and span every display has the same history: the first one's is walked.
-        foreach (var d in Cfg.Multi == "each" ? Targets(display) : Displays.Take(1).ToList())
+        // In same, and in span while one picture is across all, every display has the same history:
+        // the first one's is walked. Otherwise each display walks its own, as in each.
+        var own = Cfg.Multi == "each" || Cfg.Multi == "span" && !OnePicture();
+        foreach (var d in own ? Targets(display) : Displays.Take(1).ToList())
         {
             var step = _back.GetValueOrDefault(d.Key);
             var earlier = Db.History(1000, monitor: d.Key).Where(r => r.How != "previous").Skip(step + 1)
                 .Select((r, n) => (pic: Db.Picture(r.PicId), n)).FirstOrDefault(x => x.pic is { Usable: true });
             if (earlier.pic == null) continue;
-            Put(earlier.pic, Cfg.Multi == "each" ? [d] : Displays, Cfg.Multi == "span", "previous");
+            Put(earlier.pic, own ? [d] : Displays, !own && Cfg.Multi == "span", "previous");
             _back[d.Key] = step + 1 + earlier.n;
         }
         Changed?.Invoke();
@@ -378,6 +380,10 @@ public sealed class Engine
     /// <summary>The displays with a picture from Mural all show the same one; else each is on its own, as in each.</summary>
     bool OnePicture() => Displays.Select(d => ShownOn(d.Key)?.PicId).OfType<long>().Distinct().Count() <= 1;
 
+    /// <summary>That one picture goes on all displays: in same, and in span while it is wide enough for the whole row.</summary>
+    bool Together(Pic pic) => OnePicture()
+        && (Cfg.Multi == "same" || Cfg.Multi == "span" && Wide([pic], Db.Collection(ActiveCollection(_clock.Now))).Count > 0);
+
     /// <summary>
     /// What one change puts up: one picture across all in span (when any is wide enough), one for
     /// all in same, else one for each display asked for, each with the pictures it may show.
@@ -478,13 +484,13 @@ public sealed class Engine
         Changed?.Invoke();
     }
 
-    /// <summary>Displays with nothing from Mural get a picture; in same and span, the others' one.</summary>
+    /// <summary>Displays with nothing from Mural get a picture; in same, and in span while it is wide enough, the others' one.</summary>
     void FillEmpty()
     {
         var empty = Displays.Where(d => ShownOn(d.Key) == null).ToList();
         if (empty.Count == 0) return;
         var other = Displays.Select(d => ShownOn(d.Key)).FirstOrDefault(s => s != null);
-        if (Cfg.Multi != "each" && other != null && OnePicture() && Db.Picture(other.PicId) is { } pic)
+        if (other != null && Db.Picture(other.PicId) is { } pic && Together(pic))
             Put(pic, Cfg.Multi == "span" ? Displays : empty, Cfg.Multi == "span", null);
         else Change(empty, Db.History(1).Count == 0 ? "first" : "new display");
     }
@@ -495,7 +501,7 @@ public sealed class Engine
         var stale = Displays.Select(d => (d, pic: OnScreen(d.Key)))
             .Where(x => x.pic != null && (force || ShownOn(x.d.Key)!.Signature != Signature(x.d, x.pic))).ToList();
         if (stale.Count == 0) return;
-        if (Cfg.Multi == "each" || !OnePicture()) foreach (var (d, pic) in stale) Put(pic!, [d], false, null);
+        if (!Together(stale[0].pic!)) foreach (var (d, pic) in stale) Put(pic!, [d], false, null);
         else Put(stale[0].pic!, Displays, Cfg.Multi == "span", null);
     }
 

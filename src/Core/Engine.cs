@@ -381,8 +381,8 @@ public sealed class Engine
     bool OnePicture() => Displays.Select(d => ShownOn(d.Key)?.PicId).OfType<long>().Distinct().Count() <= 1;
 
     /// <summary>That one picture goes on all displays: in same, and in span while it is wide enough for the whole row.</summary>
-    bool Together(Pic pic) => OnePicture()
-        && (Cfg.Multi == "same" || Cfg.Multi == "span" && Wide([pic], Db.Collection(ActiveCollection(_clock.Now))).Count > 0);
+    bool Together(Pic pic) => Cfg.Multi != "each" && OnePicture()
+        && (Cfg.Multi != "span" || Wide([pic], Db.Collection(ActiveCollection(_clock.Now))).Count > 0);
 
     /// <summary>
     /// What one change puts up: one picture across all in span (when any is wide enough), one for

@@ -546,7 +546,7 @@ namespace Mural
                         catch (Exception ex) { reply = "error: " + ex.Message; }
                         // The client reads one line, so newlines inside an engine reply or an
                         // exception message are flattened.
-                        writer.WriteLine(reply.Replace('\n', ' '));
+                        writer.WriteLine(reply.ReplaceLineEndings(" "));
                         // Waits until the client has read the reply, because disposing the server
                         // at the end of this iteration would otherwise cut the reply off.
                         server.WaitForPipeDrain();

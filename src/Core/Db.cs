@@ -235,7 +235,7 @@ ORDER BY id DESC LIMIT $l OFFSET $o",
     /// Keeps one year: with now at noon on a day, rows older than noon on that date a year back are
     /// removed.
     /// </summary>
-    public void TrimHistory(System.DateTime now) => Exec("DELETE FROM history WHERE at < $a", ("$a", new System.DateTimeOffset(now.AddDays(-365)).ToUnixTimeSeconds()));
+    public void TrimHistory(System.DateTime now) => Exec("DELETE FROM history WHERE at < $a", ("$a", new System.DateTimeOffset(now.AddYears(-1)).ToUnixTimeSeconds()));
 
     /// <summary>
     /// Every statement uses IF NOT EXISTS, so running it on each open leaves an existing database

@@ -47,6 +47,8 @@ public sealed class HistoryPage : PageBase
     private void Fill()
     {
         var displays = App.Snap.Displays;
+        // A display that has gone, or a selector that is no longer shown, leaves no filter behind.
+        if (displays.Count < 2 || !displays.Any(d => d.Key == _monitor)) _monitor = null;
 
         _top.Children.Clear();
         var find = new DockPanel();

@@ -71,8 +71,8 @@ public class DbTests : Data
         var a = SimDesktop.Monitor("A", 0, 0, 1920, 1080);
         var p = Db.Picture(Pic("/x/cat.jpg", 0))!;
         var now = new DateTime(2024, 5, 1, 12, 0, 0);
-        Db.AddHistory(now.AddDays(-365).AddSeconds(-1), a, p, "timer");
-        var kept = Db.AddHistory(now.AddDays(-365), a, p, "timer");
+        Db.AddHistory(now.AddYears(-1).AddSeconds(-1), a, p, "timer");
+        var kept = Db.AddHistory(now.AddYears(-1), a, p, "timer");
 
         Db.TrimHistory(now);
 

@@ -61,14 +61,14 @@ public sealed class RealDesktop : IDesktop
             // keys for the same monitor after sorting.
             var keys = bounds.Select(b => Identity(b.path)).ToList();
             var found = new List<Display>();
-            var i2 = 0;
-            // Sorted left to right, then top to bottom, so "Display 1" is the leftmost; i2 numbers
-            // them in that order starting at 1.
-            foreach (var (path, n) in bounds.Select((b, n) => (b, n))
+            var number = 0;
+            // Sorted left to right, then top to bottom, so "Display 1" is the leftmost; number
+            // counts them in that order starting at 1.
+            foreach (var (monitor, n) in bounds.Select((b, n) => (b, n))
                          .OrderBy(x => x.b.rect.L).ThenBy(x => x.b.rect.T))
             {
-                i2++;
-                var rect = path.rect;
+                number++;
+                var rect = monitor.rect;
                 // Going by the rectangle rather than the device path gives the HMONITOR the DPI
                 // and primary-flag calls need.
                 var hmon = Native.MonitorFromRect(ref rect, Native.MONITOR_DEFAULTTONEAREST);
@@ -88,13 +88,13 @@ public sealed class RealDesktop : IDesktop
 
                 // Two identical panels with no serial or name share an identity, so each falls
                 // back to its own lowercased device path to stay distinct.
-                var key = keys.Count(k => k == keys[n]) > 1 ? path.path.ToLowerInvariant() : keys[n];
-                var model = Model(path.path);
-                var name = $"Display {i2}" + (model.Length > 0 ? " · " + model : "")
+                var key = keys.Count(k => k == keys[n]) > 1 ? monitor.path.ToLowerInvariant() : keys[n];
+                var model = Model(monitor.path);
+                var name = $"Display {number}" + (model.Length > 0 ? " · " + model : "")
                          + $" · {rect.R - rect.L} × {rect.B - rect.T}";
-                found.Add(new Display(path.path, key, name,
+                found.Add(new Display(monitor.path, key, name,
                     new PxRect(rect.L, rect.T, rect.R - rect.L, rect.B - rect.T),
-                    (int)(dpi == 0 ? 96u : dpi), primary, i2));
+                    (int)(dpi == 0 ? 96u : dpi), primary, number));
             }
 
             return found;
@@ -244,14 +244,12 @@ public sealed class RealDesktop : IDesktop
             {
                 for (uint i = 0; i < count; i++)
                 {
-                    string path;
-                    string wallpaper;
-                    if (monitors.GetMonitorDevicePathAt(i, out path) != 0 || string.IsNullOrEmpty(path))
+                    if (monitors.GetMonitorDevicePathAt(i, out var path) != 0 || string.IsNullOrEmpty(path))
                     {
                         continue;
                     }
 
-                    if (monitors.GetWallpaper(path, out wallpaper) == 0)
+                    if (monitors.GetWallpaper(path, out var wallpaper) == 0)
                     {
                         o.PerMonitor[path] = wallpaper ?? "";
                     }
@@ -268,8 +266,7 @@ public sealed class RealDesktop : IDesktop
 
             if (o.Slideshow)
             {
-                var shellSlideshow = monitors.GetSlideshow(out var folderSet);
-                if (shellSlideshow == 0 && folderSet != null)
+                if (monitors.GetSlideshow(out var folderSet) == 0 && folderSet != null)
                 {
                     folderSet.GetCount(out var folders);
                     for (uint f = 0; f < folders; f++)

@@ -50,7 +50,7 @@ public sealed class Hotkeys : IDisposable
         _ids.Clear();
         Refused.Clear();
 
-        int id2 = FirstId;
+        int next = FirstId;
         foreach (var (action, combo) in wanted)
         {
             // An empty or unparsable binding is skipped: it is neither bound nor listed in
@@ -59,7 +59,7 @@ public sealed class Hotkeys : IDisposable
             {
                 continue;
             }
-            int id = id2++;
+            int id = next++;
             // MOD_NOREPEAT: holding the key down must not flip a view on and off.
             if (Native.RegisterHotKey(_source.Handle, id, mods | 0x4000, key))
             {

@@ -109,10 +109,10 @@ public static class Imaging
             // Retries at most four times, each one adding a further pixel to the target before
             // dividing by the region; a bitmap still short after that is copied as it is and its
             // missing edge stays zero in the buffer.
-            for (var scale = 0; scale < 4 && (scaled.PixelWidth < tw || scaled.PixelHeight < th); scale++)
+            for (var extra = 0; extra < 4 && (scaled.PixelWidth < tw || scaled.PixelHeight < th); extra++)
             {
-                factorX = (tw + .6 + scale) / region.Width;
-                factorY = (th + .6 + scale) / region.Height;
+                factorX = (tw + .6 + extra) / region.Width;
+                factorY = (th + .6 + extra) / region.Height;
                 scaled = new TransformedBitmap(cropped, new ScaleTransform(factorX, factorY));
             }
         }
@@ -405,12 +405,12 @@ public static class Imaging
         var (tr, tg, tb) = Text.Colour(s.Tint, "#000000");
         // Each channel is precomputed as a 256-entry table — mixed toward the
         // tint, then dimmed — and then just looked up.
-        var mr = new byte[256]; var mgG = new byte[256]; var mb = new byte[256];
+        var mr = new byte[256]; var mg = new byte[256]; var mb = new byte[256];
         // Mix first blends toward the tint by its percentage, then scales by what dim leaves.
         // Example: v 200, target 0, tint 50, dim 20 gives 100 then 80.
         byte Mix(int v, int target) => (byte)Math.Clamp((int)Math.Round(((v * (100 - tint)) + (target * tint)) / 100.0 * (100 - dim) / 100.0), 0, 255);
-        for (var v = 0; v < 256; v++) { mr[v] = Mix(v, tr); mgG[v] = Mix(v, tg); mb[v] = Mix(v, tb); }
-        for (int i = 0; i < px.Length; i += 4) { px[i + 2] = mr[px[i + 2]]; px[i + 1] = mgG[px[i + 1]]; px[i] = mb[px[i]]; }
+        for (var v = 0; v < 256; v++) { mr[v] = Mix(v, tr); mg[v] = Mix(v, tg); mb[v] = Mix(v, tb); }
+        for (int i = 0; i < px.Length; i += 4) { px[i + 2] = mr[px[i + 2]]; px[i + 1] = mg[px[i + 1]]; px[i] = mb[px[i]]; }
     }
 
     private static void BoxBlur(byte[] px, int w, int h, int radius)

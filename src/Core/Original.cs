@@ -32,8 +32,8 @@ public sealed class Original
             // Bit 1 of Status must be set and at least one path must be non-empty for a picture to
             // be named.
             if ((Status & 1) != 0
-                && (All != "" || !System.Linq.Enumerable.All(PerMonitor.Values, v => v == "")))
-                return System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(PerMonitor.Values, System.StringComparer.OrdinalIgnoreCase)) <= 1
+                && (All != "" || !PerMonitor.Values.All(v => v == "")))
+                return PerMonitor.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() <= 1
                     ? "a picture (" + System.IO.Path.GetFileName(All != "" ? All : PerMonitor.Values.FirstOrDefault(v => v != "") ?? "") + ")"
                     : "a different picture on each monitor";
             return "a plain colour";

@@ -42,9 +42,8 @@ public sealed class Source : IDisposable
                 BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile,
                 BitmapCacheOption.None);
             // Only the first frame is used.
-            BitmapSource img = decoder.Frames[0];
-
             var frame = decoder.Frames[0];
+            BitmapSource img = frame;
 
             // A picture in another colour space shows up dull and flat next to
             // other photographs. Convert it to sRGB first; where that fails
@@ -85,7 +84,7 @@ public sealed class Source : IDisposable
     {
         try
         {
-            if (((ImageSource)frame).Metadata is BitmapMetadata meta
+            if (frame.Metadata is BitmapMetadata meta
                 && meta.GetQuery("System.Photo.Orientation") is { } q)
             {
                 // EXIF orientations run from 1 to 8, so a stored 0 or 9 is read as 1.

@@ -58,22 +58,22 @@ public static class Sun
     {
         var day = date.ToDateTime(TimeOnly.MinValue);
 
-        // Despite the name, jd holds Julian centuries since J2000.0, the unit the series below
-        // expect. ToOADate counts days from 1899-12-30, and adding 2415018.5 turns that into a
-        // Julian date. For 2000-01-01 at fraction 0.5: 36526 + 2415018.5 + 0.5 - 2451545.0 = 0.
-        double jd = (day.ToOADate() + 2415018.5 + fraction - 2451545.0) / 36525.0;
+        // jc holds Julian centuries since J2000.0, the unit the series below expect. ToOADate
+        // counts days from 1899-12-30, and adding 2415018.5 turns that into a Julian date. For
+        // 2000-01-01 at fraction 0.5: 36526 + 2415018.5 + 0.5 - 2451545.0 = 0.
+        double jc = (day.ToOADate() + 2415018.5 + fraction - 2451545.0) / 36525.0;
 
-        double l0 = Mod(280.46646 + jd * (36000.76983 + jd * 0.0003032), 360);
-        double m = 357.52911 + jd * (35999.05029 - 0.0001537 * jd);
-        double e = 0.016708634 - jd * (0.000042037 + 0.0000001267 * jd);
+        double l0 = Mod(280.46646 + jc * (36000.76983 + jc * 0.0003032), 360);
+        double m = 357.52911 + jc * (35999.05029 - 0.0001537 * jc);
+        double e = 0.016708634 - jc * (0.000042037 + 0.0000001267 * jc);
 
-        double c = Math.Sin(m * Rad) * (1.914602 - jd * (0.004817 + 0.000014 * jd))
-                 + Math.Sin(2 * m * Rad) * (0.019993 - 0.000101 * jd)
+        double c = Math.Sin(m * Rad) * (1.914602 - jc * (0.004817 + 0.000014 * jc))
+                 + Math.Sin(2 * m * Rad) * (0.019993 - 0.000101 * jc)
                  + Math.Sin(3 * m * Rad) * 0.000289;
 
-        double omega = 125.04 - 1934.136 * jd;
+        double omega = 125.04 - 1934.136 * jc;
         double lambda = l0 + c - 0.00569 - 0.00478 * Math.Sin(omega * Rad);
-        double eps = 23.0 + (26.0 + (21.448 - jd * (46.815 + jd * (0.00059 - jd * 0.001813))) / 60.0) / 60.0 + 0.00256 * Math.Cos(omega * Rad);
+        double eps = 23.0 + (26.0 + (21.448 - jc * (46.815 + jc * (0.00059 - jc * 0.001813))) / 60.0) / 60.0 + 0.00256 * Math.Cos(omega * Rad);
 
         double decl = Math.Asin(Math.Sin(eps * Rad) * Math.Sin(lambda * Rad)) / Rad;
         double tanE = Math.Tan(eps / 2 * Rad) * Math.Tan(eps / 2 * Rad);

@@ -72,10 +72,10 @@ namespace Mural
 
             // A second launch asks the running copy to show its window, unless it was
             // started at sign-in. (--shot is run by a copy that must coexist with the real one.)
-            var shotting = Program.Arg(e.Args, "--shot") != null;
+            var shooting = Program.Arg(e.Args, "--shot") != null;
             // A `--shot` copy goes on past this point even when it is not first, but it does not
             // listen for show requests.
-            if (!first && !shotting)
+            if (!first && !shooting)
             {
                 if (!e.Args.Contains("--tray")) show.Set();
                 Shutdown();

@@ -50,7 +50,7 @@ public sealed class CollectionsPage : PageBase
         parts.Add(Kit.Card(Kit.Stack(12,
             Kit.T("A collection is a named set of pictures, such as Nature, Family, Dark or Minimal. \"All pictures\" always exists and holds everything.", 13, Kit.Dim, false, true),
             pills,
-            Kit.Line_(0, Ux.Main("New collection…", () =>
+            Kit.Row(0, Ux.Main("New collection…", () =>
             {
                 var name = Ux.Ask("New collection", "A name for the collection:");
                 // A null name means the dialog was cancelled, so nothing is created.
@@ -109,7 +109,7 @@ public sealed class CollectionsPage : PageBase
             sourcesArea.Children.Add(Pad(Ux.Note("No folders yet. Add one on the Pictures page."), 8));
 
         // Hand-picked pictures, by file.
-        var manual = Kit.Line_(8,
+        var manual = Kit.Row(8,
             Kit.T(c.Picks.Count == 1 ? "1 hand-picked picture" : $"{c.Picks.Count} hand-picked pictures", 13),
             Ux.Ghost("Add pictures…", () =>
             {
@@ -145,7 +145,7 @@ public sealed class CollectionsPage : PageBase
             Opt.Check("Skip pictures smaller than the monitor's resolution", c.SkipSmall, on => { c.SkipSmall = on; Save(c); }),
             Opt.Check("Skip portrait pictures on landscape screens, and landscape pictures on portrait screens", c.SkipWrongShape, on => { c.SkipWrongShape = on; Save(c); }),
             Opt.Check("Favourites only", c.OnlyFavourites, on => { c.OnlyFavourites = on; Save(c); }),
-            Kit.Line_(8, Kit.T("Skip names matching", 13), skip),
+            Kit.Row(8, Kit.T("Skip names matching", 13), skip),
             Ux.Note("For example  *screenshot*; IMG_00??.jpg  — separate several with semicolons; * stands for anything, ? for one character."));
 
         var members = App.Engine.Library.Members(c);
@@ -164,11 +164,11 @@ public sealed class CollectionsPage : PageBase
         // Copied out so the button handlers below capture the id, not the collection object.
         long cid = c.Id;
         return Kit.Card(Kit.Stack(18,
-            Kit.Line_(10, Kit.T("Name", 13, colour: Kit.Dim), name),
+            Kit.Row(10, Kit.T("Name", 13, colour: Kit.Dim), name),
             Kit.Stack(8, Kit.Caption("Pictures from"), sourcesArea, Pad(manual, 10), Ux.Note("To hand-pick a picture you can also open it on the Pictures page and choose \"Add to collection\".")),
             Kit.Stack(0, Kit.Caption("Filters"), filters),
             counts,
-            Kit.Line_(8,
+            Kit.Row(8,
                 Ux.Main("Use this collection now", () => App.Do(en => en.UseCollection(cid))),
                 Ux.Ghost("Delete collection", () =>
                 {

@@ -34,13 +34,13 @@ public sealed class FitPage : PageBase
 
         var multi = Kit.Stack(10,
             Kit.Pills(new[] { ("A different picture on each", 0), ("The same picture on all", 1), ("One wide picture across all", 2) },
-                Math.Max(0, Array.IndexOf(Modes, s.Multi)), v => Opt.Save(c => c.Multi = Modes[v], relook: true, relight: true)),
+                Math.Max(0, Array.IndexOf(Modes, s.Multi)), v => Opt.Save(c => c.Multi = Modes[v], pics: true, look: true)),
             Ux.Note(displays.Count >= 2
                 ? "Across all: only pictures wide enough for the whole row of displays are used; when a collection has none, each display gets its own picture instead."
                 : "Only one display is connected at the moment, so this makes no difference yet."));
         if (s.Multi == "span")
             multi.Children.Add(Opt.Check("Allow for each display's scaling, so the picture lines up across screens of different sharpness",
-                s.SpanByScale, on => Opt.Save(c => c.SpanByScale = on, relook: false, relight: true)));
+                s.SpanByScale, on => Opt.Save(c => c.SpanByScale = on, pics: false, look: true)));
 
         UIElement LookCard(string title, Look look, Action<Action<Look>> change)
         {
@@ -58,7 +58,7 @@ public sealed class FitPage : PageBase
                     "tile" => "The picture at its own size, repeated from the top left corner.",
                     _ => "The picture covers the whole screen, cropped around its focus point (the centre unless you set one in the picture's details).",
                 }),
-                Kit.Line_(10,
+                Kit.Row(10,
                     Kit.T("Border colour", 13), border, Swatch(look.Border),
                     Opt.Check("Fill the borders with a blurred copy of the picture instead", look.BlurBorder, on => change(l => l.BlurBorder = on)))));
         }
@@ -75,10 +75,10 @@ public sealed class FitPage : PageBase
                     // border and blur border, so editing one value does not reset the others.
                     if (!c.Looks.TryGetValue(key, out var look)) c.Looks[key] = look = new Look { Fit = c.DefaultLook.Fit, Border = c.DefaultLook.Border, BlurBorder = c.DefaultLook.BlurBorder };
                     edit(look);
-                }, relook: false, relight: true)));
+                }, pics: false, look: true)));
         }
         cards.Add(LookCard("Displays not seen before", s.DefaultLook,
-            edit => Opt.Save(c => edit(c.DefaultLook), relook: false, relight: true)));
+            edit => Opt.Save(c => edit(c.DefaultLook), pics: false, look: true)));
 
         // The light touch.
         int[] dims = [0, 10, 20, 30, 40, 50, 60];
@@ -86,17 +86,17 @@ public sealed class FitPage : PageBase
         int[] tints = [0, 10, 20, 30, 40, 50];
         // Listed in the same order as the five blur labels below, which pick by index.
         int[] blurs = [0, 6, 14, 28, 44];
-        var tint = Opt.Field(s.Tint, 100, text => { if (Text.IsColour(text)) Opt.Save(c => c.Tint = "#" + text.Trim().TrimStart('#').ToUpperInvariant(), relook: false, relight: true); });
+        var tint = Opt.Field(s.Tint, 100, text => { if (Text.IsColour(text)) Opt.Save(c => c.Tint = "#" + text.Trim().TrimStart('#').ToUpperInvariant(), pics: false, look: true); });
         cards.Add(Kit.Titled("Keeping icons and text readable", Kit.Stack(12,
-            Kit.Line_(10,
+            Kit.Row(10,
                 Kit.T("Dim the picture", 13),
-                Opt.Choice(120, dims.Select(v => v == 0 ? "Off" : $"{v}%").ToArray(), Math.Max(0, Array.IndexOf(dims, s.Dim)), i => Opt.Save(c => c.Dim = dims[i], relook: false, relight: true))),
-            Kit.Line_(10,
+                Opt.Choice(120, dims.Select(v => v == 0 ? "Off" : $"{v}%").ToArray(), Math.Max(0, Array.IndexOf(dims, s.Dim)), i => Opt.Save(c => c.Dim = dims[i], pics: false, look: true))),
+            Kit.Row(10,
                 Kit.T("Tint it with", 13), tint, Swatch(s.Tint), Kit.T("by", 13),
-                Opt.Choice(120, tints.Select(v => v == 0 ? "Off" : $"{v}%").ToArray(), Math.Max(0, Array.IndexOf(tints, s.TintStrength)), i => Opt.Save(c => c.TintStrength = tints[i], relook: false, relight: true))),
-            Kit.Line_(10,
+                Opt.Choice(120, tints.Select(v => v == 0 ? "Off" : $"{v}%").ToArray(), Math.Max(0, Array.IndexOf(tints, s.TintStrength)), i => Opt.Save(c => c.TintStrength = tints[i], pics: false, look: true))),
+            Kit.Row(10,
                 Kit.T("Blur it", 13),
-                Opt.Choice(120, ["Off", "A little", "Medium", "Strong", "Very strong"], Math.Max(0, Array.IndexOf(blurs, s.Blur)), i => Opt.Save(c => c.Blur = blurs[i], relook: false, relight: true))),
+                Opt.Choice(120, ["Off", "A little", "Medium", "Strong", "Very strong"], Math.Max(0, Array.IndexOf(blurs, s.Blur)), i => Opt.Save(c => c.Blur = blurs[i], pics: false, look: true))),
             Ux.Note("These change only the copy Mural prepares for the desktop. Your pictures are never altered. Colours are written like #1A2B3C."))));
 
         Content = Kit.Stack(14, cards.ToArray());

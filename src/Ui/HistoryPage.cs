@@ -52,7 +52,7 @@ public sealed class HistoryPage : PageBase
 
         _top.Children.Clear();
         var find = new DockPanel();
-        var search = Kit.Line_(8, Kit.T("Find", size: 12.5, colour: Kit.Dim),
+        var search = Kit.Row(8, Kit.T("Find", size: 12.5, colour: Kit.Dim),
             Opt.Field(_search, 200, text => { _search = text.Trim(); _page = 0; Fill(); }));
         DockPanel.SetDock(search, Dock.Right);
         find.Children.Add(search);
@@ -65,7 +65,7 @@ public sealed class HistoryPage : PageBase
             // the list of names.
             var keys = new List<string?> { null };
             keys.AddRange(displays.Select(d => (string?)d.Key));
-            var row = Kit.Line_(10, Kit.T("Display", size: 13, colour: Kit.Dim),
+            var row = Kit.Row(10, Kit.T("Display", size: 13, colour: Kit.Dim),
                 Opt.Choice(260, new List<string> { "All displays" }.Concat(displays.Select(d => d.Name)).ToList(),
                     Math.Max(0, keys.IndexOf(_monitor)), i => { _monitor = keys[i]; _page = 0; Fill(); }));
             row.Margin = new Thickness(0, 12, 0, 0);
@@ -109,7 +109,7 @@ public sealed class HistoryPage : PageBase
             _rows.Children.Add(Row(row));
         }
 
-        var paging = Kit.Line_(12);
+        var paging = Kit.Row(12);
         if (_page > 0) paging.Children.Add(Kit.Link("‹ Later", () => { _page--; Fill(); }));
         if (list.Count > PerPage)
         {
@@ -134,7 +134,7 @@ public sealed class HistoryPage : PageBase
         DockPanel.SetDock(thumb, Dock.Left);
         panel.Children.Add(thumb);
 
-        var side = Kit.Line_(8, Ux.Ghost("Show file", () => Ux.Reveal(r.Path)));
+        var side = Kit.Row(8, Ux.Ghost("Show file", () => Ux.Reveal(r.Path)));
         if (here)
         {
             side.Children.Add(Ux.Ghost("Set again", () => App.Do(en =>

@@ -164,7 +164,7 @@ public static class Kit
     /// A horizontal row with gap between the kids, added to the left margin each kid
     /// already has; kids are centred vertically unless they say otherwise.
     /// </summary>
-    public static StackPanel Line_(double gap, params UIElement[] kids)
+    public static StackPanel Row(double gap, params UIElement[] kids)
     {
         var panel = new StackPanel { Orientation = Orientation.Horizontal };
         for (var i = 0; i < kids.Length; i++)
@@ -175,7 +175,7 @@ public static class Kit
         return panel;
     }
 
-    /// <summary>The gap that Stack or Line_ last added to a kid's margin.</summary>
+    /// <summary>The gap that Stack or Row last added to a kid's margin.</summary>
     static readonly DependencyProperty GapProperty = DependencyProperty.RegisterAttached("Gap", typeof(Thickness), typeof(Kit));
 
     /// <summary>

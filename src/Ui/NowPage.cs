@@ -33,7 +33,7 @@ public sealed class NowPage : PageBase
             cards.Add(Kit.Card(Kit.Stack(12,
                 Kit.T("Start with a folder of your pictures", 18, bold: true),
                 Kit.T("Mural shows pictures from folders you choose. It only ever reads them: your files are never changed, moved or deleted.", 13, Kit.Dim, wrap: true),
-                Kit.Line_(0, Ux.Main("Add a folder…", () =>
+                Kit.Row(0, Ux.Main("Add a folder…", () =>
                 {
                     // Moves to the Pictures page only if a folder was actually added.
                     if (PicturesPage.AddFolder()) Kit.Navigate?.Invoke("Pictures");
@@ -54,13 +54,13 @@ public sealed class NowPage : PageBase
 
         // The Pause label is fixed when the page is built, so it stays right only because the page
         // is rebuilt on Shown.
-        var buttons = Kit.Line_(8,
+        var buttons = Kit.Row(8,
             Ux.Main("Next picture", () => App.Do(en => en.Next())),
             Ux.Ghost("Previous", () => App.Do(en => en.Previous())),
             Ux.Ghost(cfg.Paused ? "Resume" : "Pause", () => App.Do(en => en.SetPaused(!en.Cfg.Paused))));
 
         var summary = Kit.Stack(12, status, buttons,
-            Kit.Line_(10, Kit.T("Collection", 13, Kit.Dim), collection, Kit.T(adds, 12, Kit.Faint)));
+            Kit.Row(10, Kit.T("Collection", 13, Kit.Dim), collection, Kit.T(adds, 12, Kit.Faint)));
 
         // The development note is left out while rendering, so only the live simulated window
         // shows it.
@@ -100,7 +100,7 @@ public sealed class NowPage : PageBase
                 text.Children.Add(Kit.T($"{pic.W} × {pic.H}  ·  since {DateTimeOffset.FromUnixTimeSeconds(shown.At).LocalDateTime:HH:mm}" +
                     (pic.Tags != "" ? "  ·  " + pic.Tags : ""), 12, Kit.Faint));
 
-                var actions = Kit.Line_(8,
+                var actions = Kit.Row(8,
                     Ux.Ghost(pic.Favourite ? "★ Favourite" : "☆ Favourite", () => App.Do(en => en.ToggleFavourite(key))),
                     Ux.Ghost("Never show again", () => App.Do(en => en.Ban(key))),
                     Ux.Ghost("Show me this file", () => App.Do(en => en.ShowFile(key))),

@@ -86,12 +86,12 @@ public static class Opt
     /// Saves a change the pages made to the settings and tells the engine, which
     /// re-evaluates the schedules and redraws the desktop as asked.
     /// </summary>
-    public static void Save(Action<Settings> edit, bool apply = true, bool relook = false, bool relight = false)
+    public static void Save(Action<Settings> edit, bool apply = true, bool pics = false, bool look = false)
     {
         // The settings file is written before the engine is told, so the engine reads the new
         // values. apply: false saves a setting the engine reads when it next needs it.
         App.Data.Change(edit);
-        if (apply) App.Do(en => en.SettingsChanged(pics: relook, look: relight));
+        if (apply) App.Do(en => en.SettingsChanged(pics, look));
     }
 
     /// <summary>A file size, with KB and MB suffixes.</summary>

@@ -57,13 +57,13 @@ public sealed class PicturesPage : PageBase {
             var filters = Kit.Pills(new[] { ("All", 0), ("Favourites", 1), ("Never shown again", 2), ("Missing or unreadable", 3) }, 0,
                                     v => { _filter = v; _page = 0; Fill(); });
             var bar = new DockPanel();
-            var find = Kit.Line_(8, Kit.T("Find", 12.5, Kit.Dim), _searchBox);
+            var find = Kit.Row(8, Kit.T("Find", 12.5, Kit.Dim), _searchBox);
             DockPanel.SetDock(find, Dock.Right);
             bar.Children.Add(find);
             bar.Children.Add(filters);
             Content = Kit.Stack(14,
                 Kit.Titled("Folders", Kit.Stack(10, _folders,
-                    Kit.Line_(8, Ux.Main("Add a folder…", () => AddFolder()),
+                    Kit.Row(8, Ux.Main("Add a folder…", () => AddFolder()),
                                  Ux.Ghost("Add single pictures…", AddFiles),
                                  Ux.Ghost("Look again now", () => App.Do(en => { en.Library.Scan(); en.SettingsChanged(false, false); }))),
                     Ux.Note("Folders are kept up to date by themselves as pictures are added or removed. "
@@ -141,7 +141,7 @@ public sealed class PicturesPage : PageBase {
         // list means nothing matched.
         if (list.Count == 0) _grid.Children.Add(Kit.T(_filter == 0 && _search == "" ? "Add a folder to see its pictures here." : "Nothing matches.", 13, Kit.Faint));
         if (pages > 1) {
-            var pager = Kit.Line_(12, Kit.T($"Page {_page + 1} of {pages}", 12.5, Kit.Dim));
+            var pager = Kit.Row(12, Kit.T($"Page {_page + 1} of {pages}", 12.5, Kit.Dim));
             if (_page > 0) { pager.Children.Add(Kit.Link("‹ Earlier", () => { _page--; Fill(); })); }
             if (_page < pages - 1) { var link = Kit.Link("Later ›", () => { _page++; Fill(); }); link.Margin = new Thickness(12, 0, 0, 0); pager.Children.Add(link); }
             pager.Margin = new Thickness(0, 12, 0, 0);
@@ -273,9 +273,9 @@ public static class PictureDialog {
                 + (pic.Missing ? "  ·  the file is not there at the moment" : pic.Bad ? "  ·  Windows could not read this picture" : ""),
                 12, Kit.Faint),
             fav, ban,
-            Kit.Line_(8, Kit.T("Tags", 13, Kit.Dim), tags, Kit.T("separated by commas", 12, Kit.Faint)));
-        if (collections.Count > 0) body.Children.Add(Top(Kit.Line_(8, Kit.T("Add to collection", 13, Kit.Dim), pick, addNote), 10));
-        var buttons = Kit.Line_(8, Ux.Ghost("Show me this file", () => Ux.Reveal(pic.Path)), Ux.Ghost("Close", () => w!.Close()));
+            Kit.Row(8, Kit.T("Tags", 13, Kit.Dim), tags, Kit.T("separated by commas", 12, Kit.Faint)));
+        if (collections.Count > 0) body.Children.Add(Top(Kit.Row(8, Kit.T("Add to collection", 13, Kit.Dim), pick, addNote), 10));
+        var buttons = Kit.Row(8, Ux.Ghost("Show me this file", () => Ux.Reveal(pic.Path)), Ux.Ghost("Close", () => w!.Close()));
         var content = Kit.Stack(14, canvas, note, body);
         // Set-now is offered only for files that are present and readable.
         if (!pic.Missing && !pic.Bad) content.Children.Add(Top(now, 14));

@@ -8,7 +8,7 @@ public sealed class SchedulePage : PageBase
 {
     /// <summary>
     /// Choices offered for the timer, in minutes, from one minute up to a week (10080). A saved
-    /// interval not in this list falls back to the sixth entry, 15 minutes.
+    /// interval not in this list falls back to the sixth entry, 30 minutes.
     /// </summary>
     private static readonly int[] Intervals = { 1, 2, 5, 10, 15, 30, 60, 120, 180, 360, 720, 1440, 2880, 10080 };
 
@@ -33,7 +33,7 @@ public sealed class SchedulePage : PageBase
         if (tr == 0)
         {
             int iv = Array.IndexOf(Intervals, s.IntervalMinutes);
-            when.Children.Add(Gap(Kit.Line_(10, Kit.T("Change every", size: 13),
+            when.Children.Add(Gap(Kit.Row(10, Kit.T("Change every", size: 13),
                 Opt.Choice(140, Intervals.Select(Core.Text.Span).ToList(), iv < 0 ? 5 : iv, i => Opt.Save(c => c.IntervalMinutes = Intervals[i])))));
             // The stagger option shows with more than one display, and also stays visible while it
             // is on, so it can still be turned off after a display is removed.
@@ -51,7 +51,7 @@ public sealed class SchedulePage : PageBase
                 // one is saved normalised, so "7:5" becomes "07:05".
                 if (Core.Text.TryTime(text, out var t)) Opt.Save(c => c.DailyAt = $"{t.Hours:00}:{t.Minutes:00}");
             });
-            when.Children.Add(Gap(Kit.Line_(10, Kit.T("Change at", size: 13), time,
+            when.Children.Add(Gap(Kit.Row(10, Kit.T("Change at", size: 13), time,
                 Kit.T("each day (24-hour clock). If the PC is off then, it changes when it is next on.", size: 12, colour: Kit.Faint))));
         }
 
@@ -70,7 +70,7 @@ public sealed class SchedulePage : PageBase
         // The favourite weight only matters when shuffling, so it is hidden for sequential order.
         if (s.Order != "sequential")
         {
-            order.Children.Add(Gap(Kit.Line_(10, Kit.T("Favourites come up", size: 13),
+            order.Children.Add(Gap(Kit.Row(10, Kit.T("Favourites come up", size: 13),
                 Opt.Choice(190, new[] { "as often as the rest", "twice as often", "three times as often", "five times as often" },
                     Math.Max(0, Array.IndexOf(weights, s.FavouriteWeight)), i => Opt.Save(c => c.FavouriteWeight = weights[i], apply: false)))));
         }
@@ -82,7 +82,7 @@ public sealed class SchedulePage : PageBase
             v => Opt.Save(c => c.Source = sources[v])));
         if (sr == 0)
         {
-            col.Children.Add(Gap(Kit.Line_(10, Kit.T("Show", size: 13), Opt.Collections(240, s.Collection,
+            col.Children.Add(Gap(Kit.Row(10, Kit.T("Show", size: 13), Opt.Collections(240, s.Collection,
                 id => App.Do(e => e.UseCollection(id)), "All pictures"))));
         }
         else if (sr == 1)
@@ -107,10 +107,10 @@ public sealed class SchedulePage : PageBase
                 // The label and the time column get fixed widths so the four rows line up whatever
                 // their text.
                 if (times is FrameworkElement fe) fe.Width = 100;
-                col.Children.Add(Gap(Kit.Line_(10, word, times,
+                col.Children.Add(Gap(Kit.Row(10, word, times,
                     Opt.Collections(240, s.SlotCollections[i], id => Opt.Save(c => c.SlotCollections[slot] = id), "The usual collection"))));
             }
-            col.Children.Add(Gap(Kit.Line_(10, Kit.T("The usual collection is", size: 13, colour: Kit.Dim),
+            col.Children.Add(Gap(Kit.Row(10, Kit.T("The usual collection is", size: 13, colour: Kit.Dim),
                 Opt.Collections(240, s.Collection, id => Opt.Save(c => c.Collection = id), "All pictures"))));
             col.Children.Add(Gap(Opt.Check("Follow sunrise and sunset instead of fixed times", s.UseSun,
                 on => Opt.Save(c => c.UseSun = on))));
@@ -139,19 +139,19 @@ public sealed class SchedulePage : PageBase
                         ? "The sun does not rise or set there today, so the fixed times are used."
                         : $"Today the sun rises at {today.Value.Rise:HH:mm} and sets at {today.Value.Set:HH:mm} there, by this PC's clock.";
                 }
-                col.Children.Add(Gap(Kit.Line_(10, Kit.T("Where", size: 13), cityBox)));
+                col.Children.Add(Gap(Kit.Row(10, Kit.T("Where", size: 13), cityBox)));
                 col.Children.Add(Gap(Ux.Note(info + " Morning starts at sunrise, day two hours later, evening an hour before sunset and night an hour after it. This is worked out on your PC from the place you type; nothing is looked up online and your location is never read.")));
             }
         }
         else
         {
-            col.Children.Add(Gap(Kit.Line_(10, Wide(Kit.T("When Windows is light", size: 13), 170),
+            col.Children.Add(Gap(Kit.Row(10, Wide(Kit.T("When Windows is light", size: 13), 170),
                 Opt.Collections(240, s.LightCollection, id => Opt.Save(c => c.LightCollection = id), "The usual collection"))));
-            col.Children.Add(Gap(Kit.Line_(10, Wide(Kit.T("When Windows is dark", size: 13), 170),
+            col.Children.Add(Gap(Kit.Row(10, Wide(Kit.T("When Windows is dark", size: 13), 170),
                 Opt.Collections(240, s.DarkCollection, id => Opt.Save(c => c.DarkCollection = id), "The usual collection"))));
             // Light and dark can be taken from the Windows mode or the app mode, which the user
             // may set differently.
-            col.Children.Add(Gap(Kit.Line_(10, Kit.T("Go by", size: 13),
+            col.Children.Add(Gap(Kit.Row(10, Kit.T("Go by", size: 13),
                 Kit.Pills(new[] { ("Windows mode (taskbar and Start)", 0), ("App mode", 1) }, s.ThemeSource == "apps" ? 1 : 0,
                     v => Opt.Save(c => c.ThemeSource = v == 1 ? "apps" : "system")))));
         }

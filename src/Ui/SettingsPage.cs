@@ -48,7 +48,7 @@ public sealed class SettingsPage : PageBase
         {
             var labelText = Kit.T(label, 13);
             labelText.Width = 360;
-            var row = Kit.Line_(10,
+            var row = Kit.Row(10,
                 labelText,
                 Ux.ShortcutBox(s.Hotkeys.GetValueOrDefault(action, ""), text => {
                     App.Data.Change(set => set.Hotkeys[action] = text);
@@ -64,7 +64,7 @@ public sealed class SettingsPage : PageBase
             keys.Children.Add(row);
         }
 
-        keys.Children.Add(Kit.Line_(10,
+        keys.Children.Add(Kit.Row(10,
             Kit.T("Next and previous change",
                 13),
             Kit.Pills(new[] { ("every display", 0), ("only the display the mouse is on", 1) },
@@ -78,7 +78,7 @@ public sealed class SettingsPage : PageBase
         var general = Kit.Stack(10,
             Enabled(Opt.Check("Start Mural when I sign in to Windows", AutostartOn(), SetAutostart), !Paths.Overridden),
             Opt.Check("Show a short message when a shortcut is used", s.ShowMessages, on => App.Data.Change(c => c.ShowMessages = on)),
-            Kit.Line_(10, Kit.T("Look", 13),
+            Kit.Row(10, Kit.T("Look", 13),
                 Kit.Pills(new[] { ("Follow Windows", 0), ("Light", 1), ("Dark", 2) }, Math.Max(0, Array.IndexOf(themes, s.Theme)),
                     v => { App.Data.Change(c => c.Theme = themes[v]); Kit.ApplyTheme(themes[v]); })));
 
@@ -95,7 +95,7 @@ public sealed class SettingsPage : PageBase
                 Ux.Note("Best effort: Windows shows the picture on the lock screen from the next change on. " +
                     "Turning this on switches the lock screen from Windows Spotlight or a slideshow to a picture; " +
                     "Mural cannot switch Spotlight back on for you (Settings › Personalisation › Lock screen can)."),
-                Kit.Line_(10,
+                Kit.Row(10,
                     Ux.Ghost("Put back the lock screen picture from before Mural", RestoreLock),
                     _lockNote));
         }
@@ -107,14 +107,14 @@ public sealed class SettingsPage : PageBase
             : "Mural has not changed your wallpaper yet, so there is nothing to put back.";
         var restore = Kit.Stack(10,
             _restoreNote,
-            Kit.Line_(0, Enabled(Ux.Ghost("Restore my original wallpaper", () => RestoreOriginal(_restoreNote)), App.HasOriginal)),
+            Kit.Row(0, Enabled(Ux.Ghost("Restore my original wallpaper", () => RestoreOriginal(_restoreNote)), App.HasOriginal)),
             Ux.Note("Puts back exactly what was there before Mural and pauses Mural, so it stays that way until you resume."));
 
         // --- cache ------------------------------------------------------------------
         var cache = Kit.Stack(10,
             Kit.T("Thumbnails and pictures prepared ahead of time. Mural keeps this small by itself; the pictures on your desktop now are kept separately and are not affected.",
                 12.5, Kit.Dim, wrap: true),
-            Kit.Line_(12,
+            Kit.Row(12,
                 Ux.Ghost("Empty the cache", () => App.Do(en => {
                     var freed = en.ClearCache();
                     // ClearCache runs off the screen thread, so the note is updated through the
@@ -161,7 +161,7 @@ public sealed class SettingsPage : PageBase
                 // failure.
                 text = done == null ? "There is nothing to put back: Mural has not changed your wallpaper." : "Your desktop is back to " + done + ". Mural is paused.";
             }
-            catch (Exception error) // nosemgrep: csharp.performance.no-exception-control-flow
+            catch (Exception error)
             {
                 ok = false; text = "Windows would not restore the wallpaper: " + error.Message;
                 Log.Write(text);
@@ -186,7 +186,7 @@ public sealed class SettingsPage : PageBase
         App.Do(_ => {
             string text;
             try { LockScreen.Set(path); text = "Put back, and the switch above is now off."; }
-            catch (Exception error) { text = "Windows refused: " + error.Message; } // nosemgrep: csharp.performance.no-exception-control-flow
+            catch (Exception error) { text = "Windows refused: " + error.Message; }
             // Shown is called again so the checkbox reflects the option that was just turned off.
             Dispatcher.BeginInvoke(() => { _lockNote.Text = text; Shown(); });
         });
@@ -294,7 +294,7 @@ public static class Ux
         // Declared before the buttons so their handlers can close the window created after them.
         Window w = null;
         var content = Kit.Stack(14, Kit.T(question, 13, wrap: true), box,
-            Kit.Line_(0, Main("OK", () => { if (box.Text.Trim() == "") return; answer = box.Text.Trim(); w.Close(); }),
+            Kit.Row(0, Main("OK", () => { if (box.Text.Trim() == "") return; answer = box.Text.Trim(); w.Close(); }),
                         Ghost("Cancel", () => w.Close())));
         w = Dialog(title, content, 420);
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { if (box.Text.Trim() == "") return; answer = box.Text.Trim(); w.Close(); } };
@@ -308,7 +308,7 @@ public static class Ux
         var ok = false;
         Window w = null;
         var content = Kit.Stack(16, Kit.T(question, 13, wrap: true),
-            Kit.Line_(0, Main(yes, () => { ok = true; w.Close(); }), Ghost("Cancel", () => w.Close())));
+            Kit.Row(0, Main(yes, () => { ok = true; w.Close(); }), Ghost("Cancel", () => w.Close())));
         w = Dialog(title, content, 440);
         w.ShowDialog();
         return ok;
